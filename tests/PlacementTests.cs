@@ -56,7 +56,7 @@ namespace ZalmeZa.Tests
                 .OfClass(typeof(Family)).Cast<Family>().ToArray();
         }
 
-        static FieldInfo Refresh = typeof(Startup).GetField("refreshAfterPlacement", BindingFlags.NonPublic | BindingFlags.Static);
+        static readonly FieldInfo Refresh = typeof(Startup).GetField("refreshAfterPlacement", BindingFlags.NonPublic | BindingFlags.Static);
 
         [Fact]
         public void Execute_loads_the_family_activates_its_type_and_offers_it_for_placement()

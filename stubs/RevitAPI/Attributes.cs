@@ -17,18 +17,12 @@ namespace Autodesk.Revit.Attributes
 
 namespace Autodesk.Revit.Exceptions
 {
-    public class ArgumentException : System.ArgumentException
-    {
-        public ArgumentException(string message) : base(message) { }
-    }
+    public class ArgumentException : System.ArgumentException { }
 
     public class InvalidOperationException : System.InvalidOperationException
     {
         public InvalidOperationException(string message) : base(message) { }
     }
 
-    public class OperationCanceledException : System.OperationCanceledException
-    {
-        public OperationCanceledException(string message) : base(message) { }
-    }
+    public class OperationCanceledException : System.OperationCanceledException { }
 }
