@@ -19,7 +19,8 @@ namespace ZalmeZa
     {
         /// <summary>
         /// The font is registered at most once per process. Flag 0x10 (FR_PRIVATE) keeps it private
-        /// to this process, and on failure the box falls back to Segoe UI.
+        /// to this process; GDI+ does not see such a font, so it is also added to PrivateFonts for
+        /// the box's Font. On failure the box falls back to Segoe UI.
         /// </summary>
         static readonly System.Lazy<bool> FontRegistered =
             new System.Lazy<bool>(delegate
@@ -30,8 +31,14 @@ namespace ZalmeZa
                     typeof(InlineSearch).Assembly.Location),
                 "Fonts", "IRANSans.ttf");
 
-            return AddFontResourceEx(path, 0x10, IntPtr.Zero) > 0;
+            if (AddFontResourceEx(path, 0x10, IntPtr.Zero) <= 0)
+                return false;
+            PrivateFonts.AddFontFile(path);
+            return true;
         });
+
+        static readonly System.Drawing.Text.PrivateFontCollection PrivateFonts =
+            new System.Drawing.Text.PrivateFontCollection();
 
 
 
@@ -69,13 +76,11 @@ namespace ZalmeZa
         public InlineSearch(string hint)
 
         {
-            searchFont = new Font(
+            searchFont = FontRegistered.Value
 
-                FontRegistered.Value
+                ? new Font(PrivateFonts.Families[0], 10.5f)
 
-                    ? "IRANSans" : "Segoe UI",
-
-                10.5f);
+                : new Font("Segoe UI", 10.5f);
 
             Font = searchFont;
             this.hint = hint;
