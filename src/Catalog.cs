@@ -99,7 +99,7 @@ namespace ZalmeZa
             {
                 // The file selector matches zalmeza-card only as a whole class token, not as part
                 // of a longer class name.
-                HtmlNodeCollection positions =
+                HtmlNodeCollection cards =
                     document.DocumentNode.SelectNodes(folder
 
                         ? "//article[.//div[contains(@class," +
@@ -107,18 +107,18 @@ namespace ZalmeZa
 
                         : "//*[contains(concat(' ',normalize-space(@class),' '),' zalmeza-card ')]");
 
-                if (positions == null)
+                if (cards == null)
                     continue;
 
-                foreach (HtmlNode position in positions)
+                foreach (HtmlNode card in cards)
                 {
-                    HtmlNode photo = position.SelectSingleNode(
+                    HtmlNode photo = card.SelectSingleNode(
 
                         ".//img[@src]");
 
 
 
-                    HtmlNode link = position.SelectSingleNode(
+                    HtmlNode link = card.SelectSingleNode(
 
                         folder
                             ? ".//div[contains(@class," +

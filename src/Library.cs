@@ -370,9 +370,9 @@ namespace ZalmeZa
                 Button folder=Theme.CenteredButton("نمایش در پوشه");
                 folder.Margin=new Thickness(0,3,0,0); folder.Visibility=Visibility.Collapsed;
                 stack.Children.Add(folder);
-                Action update=()=>{bool ready=Transfer.FindFolder(item)!=null;
-                    folder.Visibility=ready?Visibility.Visible:Visibility.Collapsed;
-                    label.Text=ready?"جانمایی فمیلی":"دانلود و بارگذاری";};
+                Action update=()=>{bool downloaded=Transfer.FindFolder(item)!=null;
+                    folder.Visibility=downloaded?Visibility.Visible:Visibility.Collapsed;
+                    label.Text=downloaded?"جانمایی فمیلی":"دانلود و بارگذاری";};
                 update();
                 folder.Click+=(sender,args)=>{
                     // Marking the click handled stops it bubbling to the enclosing card, which
@@ -412,12 +412,12 @@ namespace ZalmeZa
                         // The byte read takes no token, so cancellation is checked before the
                         // image is assigned.
                         token.ThrowIfCancellationRequested();
-                        BitmapImage image2=new BitmapImage();image2.BeginInit();image2.CacheOption=BitmapCacheOption.OnLoad;
+                        BitmapImage bitmap=new BitmapImage();bitmap.BeginInit();bitmap.CacheOption=BitmapCacheOption.OnLoad;
                         // OnLoad decodes during EndInit, so the stream can be disposed
                         // immediately. Freezing lets the bitmap be shared. Decoding at 400 pixels
                         // wide bounds memory per preview.
-                        image2.DecodePixelWidth=400;image2.StreamSource=stream;image2.EndInit();image2.Freeze();
-                        image.Source=image2;fallback.Visibility=Visibility.Collapsed;
+                        bitmap.DecodePixelWidth=400;bitmap.StreamSource=stream;bitmap.EndInit();bitmap.Freeze();
+                        image.Source=bitmap;fallback.Visibility=Visibility.Collapsed;
                         return;
                     }
                 }
