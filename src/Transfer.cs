@@ -113,15 +113,15 @@ namespace ZalmeZa
             filePanel.Children.Add(familyRow);
             family.FlowDirection = FlowDirection.LeftToRight;
             family.TextAlignment = TextAlignment.Right;
-            var steps_ = new System.Windows.Controls.Primitives.UniformGrid { Rows = 1,
+            var stepRow = new System.Windows.Controls.Primitives.UniformGrid { Rows = 1,
                 Margin = new Thickness(0, 8, 0, 8) };
             for (int i = 0; i < steps.Length; i++)
             {
                 steps[i].TextAlignment = TextAlignment.Center;
                 badges[i] = new Border { Child = steps[i], CornerRadius = new CornerRadius(7), Margin = new Thickness(2) };
-                steps_.Children.Add(badges[i]);
+                stepRow.Children.Add(badges[i]);
             }
-            filePanel.Children.Add(steps_);
+            filePanel.Children.Add(stepRow);
             stage.FontSize = 15;
             detail.FlowDirection = FlowDirection.LeftToRight;
             foreach (var control in new UIElement[] { stage, fileLabel, bar, detail }) filePanel.Children.Add(control);
@@ -325,8 +325,8 @@ namespace ZalmeZa
             if (Path.GetDirectoryName(folder) != category)
             {
                 Directory.CreateDirectory(category);
-                string move = Path.Combine(category, Path.GetFileName(folder));
-                if (!Directory.Exists(move)) { Directory.Move(folder, move); folder = move; }
+                string target = Path.Combine(category, Path.GetFileName(folder));
+                if (!Directory.Exists(target)) { Directory.Move(folder, target); folder = target; }
             }
             return FilesIn(folder);
         }
