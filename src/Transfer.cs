@@ -60,7 +60,7 @@ namespace ZalmeZa
             filePanel = new StackPanel();
             // steps, badges and Phase's names are indexed together and must all hold three
             // entries.
-            badges = new Border[3];
+            badges = new Border[steps.Length];
             options = new ListBox { Visibility = Visibility.Collapsed, MaxHeight = 190, DisplayMemberPath = "Label",
                 FlowDirection = FlowDirection.LeftToRight };
             accept = Theme.Button("بارگذاری در رویت", true);
